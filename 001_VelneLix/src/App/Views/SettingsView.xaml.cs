@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+using VelneLix.App.ViewModels;
+
+namespace VelneLix.App.Views;
+
+public partial class SettingsView : UserControl {
+    /// <summary>
+    /// Only loads the XAML; this code-behind holds no other logic.
+    /// </summary>
+    public SettingsView() => InitializeComponent();
+}
