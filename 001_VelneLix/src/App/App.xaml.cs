@@ -56,7 +56,7 @@ public partial class App : System.Windows.Application {
             vm.WindowVisible = false;     // tray only
         else win.Show();
 
-        _services.Start(boostNow: true);
+        _services.Start(background: true);
         vm.OnStarted();
     }
 

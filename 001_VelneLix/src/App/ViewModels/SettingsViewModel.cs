@@ -161,11 +161,11 @@ public sealed partial class SettingsViewModel : ObservableObject, IPage
         // A known tweak is reverted through the engine. An unknown one is restored straight from
         // the backup journal, off the UI thread.
         bool ok = tweak is not null
-            ? (await engine.RevertAsync(tweak)).Outcome == TweakOutcome.RevertSucceeded
+            ? (await engine.RevertAsync(tweak)).Outcome == TweakOutcome.Reverted
             : await Task.Run(() => Main.Services.Backup.Restore(change.TweakId));
 
         Main.ShowToast(ok ? $"Restored “{change.Name}”." : $"Couldn't fully restore “{change.Name}”. See the log for details.",
-            isError: !ok);
+            error: !ok);
         // The journal may have changed, so the list is rebuilt. The score refresh is not awaited.
         ReloadChanges();
         Main.Dashboard.RefreshScoreAsync();
@@ -178,7 +178,7 @@ public sealed partial class SettingsViewModel : ObservableObject, IPage
     public string VersionText => $"VelneLix {AppInfo.VersionString}";
 
     [RelayCommand]
-    private Task CheckUpdatesAsync() => Main.CheckUpdateAsync(TimeSpan.Zero, userInitiated: false);
+    private Task CheckUpdatesAsync() => Main.CheckUpdateAsync(TimeSpan.Zero, quiet: false);
 
     // --- Import / export / reset ------------------------------------
 

@@ -145,7 +145,7 @@ public sealed partial class TweaksViewModel : ObservableObject, IPage
         var result = await Main.RunBusyAsync("Applying recommended tweaks…", p => Main.Services.Engine.ApplyAsync(set, p));
 
         // Mark the per-card failures next to their cards (the toast covers the summary).
-        foreach (var r in result.Results.Where(r => r.Outcome is TweakOutcome.Failed or TweakOutcome.RequiresAdmin))
+        foreach (var r in result.Results.Where(r => r.Outcome is TweakOutcome.Failed or TweakOutcome.NeedsAdmin))
         {
             // Results are matched to cards by Tweak reference. A result with no matching card is
             // skipped.
