@@ -1,3 +1,5 @@
+using Serilog;
+
 namespace VelneLix.Core;
 
 /// <summary>

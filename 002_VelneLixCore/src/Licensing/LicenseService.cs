@@ -51,7 +51,7 @@ public sealed class LicenseService : IDisposable
         // A key that isn't valid base64 or isn't exactly 32 bytes becomes an empty array.
         // Configured is then false and Verify always returns null, so nothing can unlock.
         _publicKey = TryDecode(publicKeyBase64 ?? EmbeddedPublicKey);
-        _hwid = hwid ?? Core.Sys.Hwid.Value;
+        _hwid = hwid ?? Hwid.Value;
         _tokenFile = tokenFile ?? Paths.TokenFile;
         _clock = clock ?? (() => DateTimeOffset.UtcNow);
 
@@ -95,7 +95,7 @@ public sealed class LicenseService : IDisposable
     /// </summary>
     public async Task<(bool ok, string message)> StartTrialAsync(CancellationToken ct = default)
     {
-        var r = await _api.StartTrialAsync(_hwid, Core.Sys.Hwid.Label, ct).ConfigureAwait(false);
+        var r = await _api.StartTrialAsync(_hwid, Hwid.Label, ct).ConfigureAwait(false);
         // r.Ok alone never unlocks. Accept must also verify the signature, the HWID and the
         // expiry.
         if (r.Ok && Accept(r.Token))
@@ -117,7 +117,7 @@ public sealed class LicenseService : IDisposable
         if (key.Length < 10)
             return (false, "Paste the full key — it looks like ZL-XXXXX-XXXXX-XXXXX-XXXXX.");
 
-        var r = await _api.ActivateAsync(key, _hwid, Core.Sys.Hwid.Label, ct).ConfigureAwait(false);
+        var r = await _api.ActivateAsync(key, _hwid, Hwid.Label, ct).ConfigureAwait(false);
         if (r.Ok && Accept(r.Token))
             return (true, "VelneLix is unlocked. Thank you for your support!");
 

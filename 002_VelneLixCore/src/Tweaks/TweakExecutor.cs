@@ -3,8 +3,6 @@ using VelneLix.Core.Sys;
 
 namespace VelneLix.Core.Tweaks;
 
-public enum TweakOutcome { Applied, AlreadyApplied, Skipped, Failed }
-
 public sealed record TweakResult(Tweak Tweak, TweakOutcome Outcome, string? Message = null);
 
 public sealed record BatchResult(IReadOnlyList<TweakResult> Results, bool RestorePointCreated)
