@@ -25,6 +25,14 @@ class Tweak {
     public string FitWhy;
     public Action<Action<string>> Extra;
     public Func<bool> ExtraApplied;
+
+    public bool FitsThisPc { get { return Fits == null || Fits(); } }
+    public bool Suggested { get { return Recommended && FitsThisPc; } }
+    public bool IsApplied() { return (Regs == null || Regs().All(r => r.IsCurrent())) && (ExtraApplied == null || ExtraApplied()); }
+    public void Apply(Action<string> log) {
+        if (Regs != null) foreach (var r in Regs()) r.Apply();
+        if (Extra != null) Extra(log);
+    }
 }
 
 static class Tweaks {
