@@ -10,7 +10,8 @@ namespace VelneLix
 {
     static class License
     {
-        public const string Server = "https://license.velnelix.example";
+        // VELNELIX_LICENSE_SERVER, when set, replaces the server address (the local stand-in here).
+        public static readonly string Server = Environment.GetEnvironmentVariable("VELNELIX_LICENSE_SERVER") ?? "https://license.velnelix.example";
         public const string BuyUrl = "https://velnelix.example/#preco";
 
         // Chave pública de validação. A privada fica só no servidor, que assina o token.

@@ -1056,7 +1056,8 @@ namespace VelneLix
                     t.Stop();
                     using (Bitmap bmp = new Bitmap(Width, Height))
                     {
-                        DrawToBitmap(bmp, new Rectangle(0, 0, Width, Height));
+                        // Copied from the screen: Mono's DrawToBitmap paints the form without its controls.
+                        using (Graphics g = Graphics.FromImage(bmp)) g.CopyFromScreen(Location, Point.Empty, Size);
                         bmp.Save(ScreenshotPath, ImageFormat.Png);
                     }
                     exiting = true;

@@ -18,7 +18,9 @@ namespace VelneLix
         {
             get
             {
-                BatteryChargeStatus s = SystemInformation.PowerStatus.BatteryChargeStatus;
+                BatteryChargeStatus s;
+                // Mono's Windows Forms has no PowerStatus on X11 (NotImplementedException): no battery then.
+                try { s = SystemInformation.PowerStatus.BatteryChargeStatus; } catch (NotImplementedException) { return false; }
                 // Both flags are checked because desktops report NoSystemBattery and some report
                 // Unknown.
                 return (s & BatteryChargeStatus.NoSystemBattery) == 0 && s != BatteryChargeStatus.Unknown;

@@ -30,6 +30,13 @@ namespace VelneLix
         /// benchmark.
         /// </summary>
         static readonly Random Rnd = new Random();
+        /// <summary>
+        /// VELNELIX_NET names an address of this machine (127.0.0.1 with the stand-ins). When it is
+        /// set, every address outside this machine that the code pings, traces or queries, and every
+        /// name it resolves, becomes that address, so nothing is sent beyond this machine.
+        /// </summary>
+        static readonly string Here = Environment.GetEnvironmentVariable("VELNELIX_NET");
+        static IPAddress Local(IPAddress ip) { return Here == null || IPAddress.IsLoopback(ip) ? ip : IPAddress.Parse(Here); }
 
         /// <summary>
         /// A new list is built on every call, so the Ms values written by Benchmark never carry
@@ -55,7 +62,8 @@ namespace VelneLix
         {
             host = host.Trim();
             IPAddress ip;
-            if (IPAddress.TryParse(host, out ip)) return ip;
+            if (IPAddress.TryParse(host, out ip)) return Local(ip);
+            if (Here != null) return IPAddress.Parse(Here);
             // Throws if the name cannot be resolved; callers must catch it.
             var all = Dns.GetHostAddresses(host);
             // IPv4 is preferred to match the IPv4-only DNS handling below, falling back to the
@@ -169,7 +177,7 @@ namespace VelneLix
                 // that as a lost sample.
                 u.Client.ReceiveTimeout = 1500;
                 // Connect makes the socket accept datagrams only from the server, on port 53.
-                u.Connect(IPAddress.Parse(server), 53);
+                u.Connect(Local(IPAddress.Parse(server)), 53);
                 var sw = Stopwatch.StartNew();
                 u.Send(q, q.Length);
                 IPEndPoint ep = null;

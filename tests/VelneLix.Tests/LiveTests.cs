@@ -30,7 +30,8 @@ public class LiveTests
             Live.GameOn = true;
             Live.Update();
             Assert.True(WaitFor(() => Live.CurrentGame == "mygame"));
-            Assert.Equal(ProcessPriorityClass.BelowNormal, Process.GetProcessById(browser.Id).PriorityClass);
+            // CurrentGame is set just before the browsers are lowered, so the priority is waited for too.
+            Assert.True(WaitFor(() => Process.GetProcessById(browser.Id).PriorityClass == ProcessPriorityClass.BelowNormal));
 
             if (gameCloses) { game.Kill(); Assert.True(WaitFor(() => Live.CurrentGame == null)); }
             else Live.Shutdown();
