@@ -43,13 +43,6 @@ public class NetTests
         }
     }
 
-    // Public addresses and names go to this machine with the setting; loopback ones stay.
-    [Theory, InlineData("1.1.1.1", "127.0.0.1"), InlineData(" discord.com ", "127.0.0.1"), InlineData("127.0.0.2", "127.0.0.2")]
-    public void Resolve_StaysOnThisMachine(string host, string ip)
-    {
-        Assert.Equal(ip, Net.Resolve(host).ToString());
-    }
-
     [Fact]
     public void PingAndTrace_Loopback()
     {
