@@ -25,6 +25,8 @@ public class LiveTests
         var game = Process.Start(Path.Combine(dir, "mygame"), "60");
         try
         {
+            // Under Mono, Start can return before the exec: the game is shown once both run as themselves.
+            Assert.True(WaitFor(() => Process.GetProcessById(browser.Id).ProcessName == "chrome" && Process.GetProcessById(game.Id).ProcessName == "mygame"));
             var s = Screen.PrimaryScreen.Bounds;
             File.WriteAllText(fg, game.Id + " " + s.Left + " " + s.Top + " " + s.Right + " " + s.Bottom);
             Live.GameOn = true;
