@@ -1056,8 +1056,9 @@ namespace VelneLix
                     t.Stop();
                     using (Bitmap bmp = new Bitmap(Width, Height))
                     {
-                        // Copied from the screen: Mono's DrawToBitmap paints the form without its controls.
-                        using (Graphics g = Graphics.FromImage(bmp)) g.CopyFromScreen(Location, Point.Empty, Size);
+                        DrawToBitmap(bmp, new Rectangle(0, 0, Width, Height));
+                        // Mono's DrawToBitmap paints the form without its controls: copied from the screen there.
+                        if (Type.GetType("Mono.Runtime") != null) using (Graphics g = Graphics.FromImage(bmp)) g.CopyFromScreen(Location, Point.Empty, Size);
                         bmp.Save(ScreenshotPath, ImageFormat.Png);
                     }
                     exiting = true;

@@ -28,7 +28,13 @@ class Tweak {
 
     public bool FitsThisPc { get { return Fits == null || Fits(); } }
     public bool Suggested { get { return Recommended && FitsThisPc; } }
-    public bool IsApplied() { return (Regs == null || Regs().All(r => r.IsCurrent())) && (ExtraApplied == null || ExtraApplied()); }
+    // An empty value list, or one that cannot be built or read, counts as not applied.
+    public bool IsApplied() {
+        try {
+            List<RegSet> regs = Regs == null ? null : Regs();
+            return (regs == null || (regs.Count > 0 && regs.All(r => r.IsCurrent()))) && (ExtraApplied == null || ExtraApplied());
+        } catch { return false; }
+    }
     public void Apply(Action<string> log) {
         if (Regs != null) foreach (var r in Regs()) r.Apply();
         if (Extra != null) Extra(log);

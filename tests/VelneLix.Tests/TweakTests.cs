@@ -61,4 +61,14 @@ public class TweakTests : BackupFixture
         Assert.False(Power.PlanExists());
         Assert.Equal(tickBefore, tick.IsApplied());
     }
+
+    // A scanned tweak that found no value, or whose scan throws, is not applied.
+    [Fact]
+    public void EmptyOrFailingValueList_IsNotApplied()
+    {
+        var nagle = ById("nagle");   // no network interface in the registry here: the scan finds no value
+        Assert.Empty(nagle.Regs());
+        Assert.False(nagle.IsApplied());
+        Assert.False(new Tweak { Regs = () => { throw new System.UnauthorizedAccessException(); } }.IsApplied());
+    }
 }
