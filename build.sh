@@ -12,4 +12,4 @@ bash stubs/native/build.sh
 trap 'kill $(cat "$VELNELIX_STATE"/*.pid) 2>/dev/null || true' EXIT
 dotnet test tests/VelneLix.Core.Tests --no-build
 pkgs=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')
-xvfb-run -a mono "$pkgs/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" tests/VelneLix.Tests/bin/Debug/net48/VelneLix.Tests.dll
+xvfb-run -a -f "$VELNELIX_STATE/Xauthority" mono "$pkgs/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" tests/VelneLix.Tests/bin/Debug/net48/VelneLix.Tests.dll

@@ -11,7 +11,8 @@ mkdir -p "$VELNELIX_STATE/tmp" "$VELNELIX_STATE/registry" "$VELNELIX_STATE/appda
 export PATH="$_vl_root/stubs/bin:$PATH"
 export LD_PRELOAD="$_vl_root/out/native/libkernel32.so"
 export LD_LIBRARY_PATH="$_vl_root/out/native${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
-# Mono keeps HKLM here (HKCU stays in ~/.mono/registry); Tools.CleanTemp empties the temp folder.
+# Mono keeps HKLM here (HKCU stays in ~/.mono/registry); Tools.CleanTemp empties the temp folder, so
+# build.sh and start.sh keep xvfb-run's auth file out of it (-f).
 export MONO_REGISTRY_PATH="$VELNELIX_STATE/registry"
 export TMPDIR="$VELNELIX_STATE/tmp"
 # Sys.HasWinget looks for %LOCALAPPDATA%\Microsoft\WindowsApps\winget.exe: LocalApplicationData is
