@@ -6,6 +6,8 @@ root=$(cd "$(dirname "$0")/../.." && pwd)
 out="$root/out/native"
 mkdir -p "$out"
 gcc -shared -fPIC -O2 -Wall -o "$out/libntdll.so" "$root/stubs/native/ntdll.c"
+# .NET (Core's GameBoost) looks "ntdll.dll" up under that name only.
+ln -sf libntdll.so "$out/ntdll.dll"
 for c in "$root"/stubs/native/*.c; do
   n=$(basename "$c" .c)
   [ "$n" = ntdll ] && continue
