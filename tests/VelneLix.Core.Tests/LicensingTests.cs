@@ -133,6 +133,7 @@ public class LicensingTests
     [Theory]
     [InlineData("99.0.0", "https://shop.example/VelneLix.exe", true)]
     [InlineData("0.9", "https://shop.example/VelneLix.exe", false)]
+    [InlineData("1.0.0.0", "https://shop.example/VelneLix.exe", false)]   // this very build
     [InlineData("99.0.0", "http://shop.example/VelneLix.exe", false)]
     [InlineData("not-a-version", "https://shop.example/VelneLix.exe", false)]
     public async Task Update_is_offered_only_when_newer_and_over_https(string latest, string url, bool offered)

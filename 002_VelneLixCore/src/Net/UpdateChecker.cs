@@ -11,9 +11,10 @@ public static class UpdateChecker
         if (!info.DownloadUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
             return null;                      // never offer a non-HTTPS installer
         var local = AppInfo.Version;
-        // A two-part version has Build -1, so it is clamped to 0 and Revision is dropped; local
-        // 1.4 compares as 1.4.0.
+        // Both sides compare on three parts: a two-part version has Build -1, so it is clamped to 0,
+        // and Revision is dropped; local 1.4 compares as 1.4.0, remote 1.4.0.0 as 1.4.0.
         var localCmp = new Version(local.Major, local.Minor, Math.Max(0, local.Build));
-        return latest > localCmp ? info : null;
+        var latestCmp = new Version(latest.Major, latest.Minor, Math.Max(0, latest.Build));
+        return latestCmp > localCmp ? info : null;
     }
 }
