@@ -53,7 +53,9 @@ public sealed class AutoBoost : IDisposable
 
     public void Stop()
     {
-        _timer?.Dispose();
+        // Waits for a scan that is under way, so it cannot boost after the state below is cleared.
+        using (var scanned = new ManualResetEvent(false))
+            if (_timer?.Dispose(scanned) == true) scanned.WaitOne();
         _timer = null;
         // Give the boost back if we're holding it on behalf of a game we were watching.
         if (_gamePid != 0 && _boost.Active) _boost.Deactivate();
