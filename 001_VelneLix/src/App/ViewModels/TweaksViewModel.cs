@@ -114,6 +114,8 @@ public sealed partial class TweaksViewModel : ObservableObject, IPage
         catch (Exception ex)
         {
             failure = ex;
+            // The caller discards the task, so the card is where the failure shows.
+            (item.Status, item.StatusIsError) = (ex.Message, true);
         }
 
         // Re-read the live state whatever the outcome, so the switch shows what the system
