@@ -37,12 +37,12 @@ namespace VelneLix
             catch { }
             try
             {
-                uint hi, coarse, cur;
-                // The values are in 100 ns units. The second output, which the code names coarse,
-                // is used as the lower bound below.
-                NtQueryTimerResolution(out hi, out coarse, out cur);
+                uint coarsest, finest, cur;
+                // The values are in 100 ns units. The finest resolution is used as the lower bound
+                // below.
+                NtQueryTimerResolution(out coarsest, out finest, out cur);
                 // Pede 0,5 ms (ou o mínimo do hardware); vale enquanto o processo mantiver o pedido.
-                NtSetTimerResolution(Math.Max(coarse, 5000), true, out cur);
+                NtSetTimerResolution(Math.Max(finest, 5000), true, out cur);
                 // On is set even if the NT call returns a failure status, because only exceptions
                 // are caught.
                 On = true;
@@ -55,10 +55,10 @@ namespace VelneLix
             if (!On) return;
             try
             {
-                uint hi, coarse, cur;
-                NtQueryTimerResolution(out hi, out coarse, out cur);
+                uint coarsest, finest, cur;
+                NtQueryTimerResolution(out coarsest, out finest, out cur);
                 // Libera o pedido; o Windows volta ao padrão.
-                NtSetTimerResolution(Math.Max(coarse, 5000), false, out cur);
+                NtSetTimerResolution(Math.Max(finest, 5000), false, out cur);
             }
             catch { }
             // On is cleared even if the release threw, so a later Enable can request again.
@@ -69,7 +69,7 @@ namespace VelneLix
         {
             // Converts 100 ns units to ms. For example, 5000 becomes 0.5 and 156250 becomes
             // 15.625.
-            try { uint hi, coarse, cur; NtQueryTimerResolution(out hi, out coarse, out cur); return cur / 10000.0; }
+            try { uint coarsest, finest, cur; NtQueryTimerResolution(out coarsest, out finest, out cur); return cur / 10000.0; }
             catch { return 0; }
         }
     }
