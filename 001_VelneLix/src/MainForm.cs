@@ -848,7 +848,7 @@ namespace VelneLix
             };
             // Factory for tool buttons. Every action gets Log as its output sink, and every button
             // is disabled while a task runs.
-            Action<string, bool, Action<System.Action<string>>> btn = delegate(string text, bool danger, Action<System.Action<string>> act)
+            Action<string, bool, Action<Action<string>>> btn = delegate(string text, bool danger, Action<Action<string>> act)
             {
                 Button b = Btn(text, false);
                 b.Margin = new Padding(0, 0, D(8), D(8));
@@ -863,12 +863,12 @@ namespace VelneLix
             {
                 RunBg(delegate
                 {
-                    long free, sb;
+                    long free, standby;
                     // Mem.Query fails without administrator rights, and then no purge is tried.
                     // The figures are shown in GB after dividing by 1024.
-                    if (!Mem.Query(out free, out sb)) { Log("Não foi possível ler a memória (precisa de administrador)."); return; }
+                    if (!Mem.Query(out free, out standby)) { Log("Não foi possível ler a memória (precisa de administrador)."); return; }
                     Log(Mem.PurgeStandby()
-                        ? string.Format("Memória em espera limpa: {0:0.0} GB liberados (antes: {1:0.0} GB livres).", sb / 1024.0, free / 1024.0)
+                        ? string.Format("Memória em espera limpa: {0:0.0} GB liberados (antes: {1:0.0} GB livres).", standby / 1024.0, free / 1024.0)
                         : "Não foi possível limpar a memória em espera.");
                 }, null);
             });
@@ -987,9 +987,9 @@ namespace VelneLix
             List<string> parts = new List<string>();
             double ms = Timer05.CurrentMs();
             if (ms > 0) parts.Add("timer " + ms.ToString("0.000", br) + " ms");
-            long free, sb;
-            if (Mem.Query(out free, out sb))
-                parts.Add("RAM livre " + (free / 1024.0).ToString("0.0", br) + " GB, em espera " + (sb / 1024.0).ToString("0.0", br) + " GB");
+            long free, standby;
+            if (Mem.Query(out free, out standby))
+                parts.Add("RAM livre " + (free / 1024.0).ToString("0.0", br) + " GB, em espera " + (standby / 1024.0).ToString("0.0", br) + " GB");
             if (Live.CurrentGame != null) parts.Add("jogo: " + Live.CurrentGame);
             lblTimer.Text = string.Join("  ·  ", parts.ToArray());
         }

@@ -167,13 +167,13 @@ namespace VelneLix
             if (!EnablePrivilege()) return false;
             // The buffer holds 22 pointer-sized counters: 176 bytes in a 64-bit process and 88 in
             // a 32-bit one.
-            int offsets = 22;
-            int need = offsets * IntPtr.Size;
+            int counters = 22;
+            int need = counters * IntPtr.Size;
             IntPtr buf = Marshal.AllocHGlobal(need);
             try
             {
                 if (NtQuerySystemInformation(MemoryListInfo, buf, need, out int got) != 0) return false;
-                Func<int, long> at = i => Marshal.ReadIntPtr(buf, (int)(i * IntPtr.Size)).ToInt64();
+                Func<int, long> at = i => Marshal.ReadIntPtr(buf, i * IntPtr.Size).ToInt64();
                 const long page = 4096;
                 // Counters 0 and 1 are summed as free pages. With 4096-byte pages, 262144 pages ×
                 // 4096 / 1 MB = 1024 MB.

@@ -92,9 +92,9 @@ namespace VelneLix
             foreach (var t in Tweaks.All())
                 if (!t.FitsThisPc) sb.AppendLine("nao_serve\t" + t.Id + ": " + t.FitWhy);
 
-            long en, sb2;
-            sb.AppendLine("memoria\t" + (Mem.Query(out en, out sb2)
-                ? "livre " + en + " MB, em espera " + sb2 + " MB" : "sem acesso (precisa de admin)"));
+            long free, standby;
+            sb.AppendLine("memoria\t" + (Mem.Query(out free, out standby)
+                ? "livre " + free + " MB, em espera " + standby + " MB" : "sem acesso (precisa de admin)"));
             File.WriteAllText(outFile, sb.ToString(), Encoding.UTF8);
             return 0;
         }
