@@ -146,7 +146,7 @@ static class Tweaks {
         // ---------------------------------------------------- FPS E ESTABILIDADE
         var pw = T(FPS, "power", "Plano de energia VelneLix",
             "Cria um plano a partir do Desempenho Máximo: processador sem redução de clock e sem núcleos estacionados, USB e PCI Express sem economia de energia (o mouse e a GPU não precisam \"acordar\"). Em notebooks, esquenta um pouco mais quando ligado na tomada.");
-        pw.Extra = Power.Apply; pw.ExtraApplied = () => Power.Active() == "5a7e0c1d-3b2f-4c6a-9d8e-1f2a3b4c5d6e"; l.Add(pw);
+        pw.Extra = Power.Apply; pw.ExtraApplied = () => Power.Active() == Power.Plan; l.Add(pw);
         r = T(FPS, "throttle", "Sem limitação de energia (Power Throttling)",
             "Impede o Windows de desacelerar programas que ele considera estar em segundo plano, como Discord e OBS durante o jogo.",
             RegSet.D(@"HKLM\SYSTEM\CurrentControlSet\Control\Power\PowerThrottling", "PowerThrottlingOff", 1));
@@ -387,8 +387,8 @@ static class Tweaks {
         string o2;
         if (Power.PlanExists()) {
             if (power != null) Sys.Run(Sys.PowerCfg, "/setactive " + power, out o2);
-            else if (Power.Active() == "5a7e0c1d-3b2f-4c6a-9d8e-1f2a3b4c5d6e") Sys.Run(Sys.PowerCfg, "/setactive 381b4222-f694-41f0-9685-ff5bb260df2e", out o2);
-            Sys.Run(Sys.PowerCfg, "/delete 5a7e0c1d-3b2f-4c6a-9d8e-1f2a3b4c5d6e", out o2);
+            else if (Power.Active() == Power.Plan) Sys.Run(Sys.PowerCfg, "/setactive 381b4222-f694-41f0-9685-ff5bb260df2e", out o2);
+            Sys.Run(Sys.PowerCfg, "/delete " + Power.Plan, out o2);
             log("  plano de energia anterior reativado"); done++;
         }
         // The backup is archived only after the restore finishes.
