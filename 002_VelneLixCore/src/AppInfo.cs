@@ -30,6 +30,6 @@ public static class AppInfo
     /// <summary>The assembly's informational version, or <see cref="VersionString"/> when it has none.</summary>
     public static string InformationalVersion =>
         typeof(AppInfo).Assembly
-            .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
+            .GetCustomAttribute<AssemblyInformationalVersionAttribute>()
             ?.InformationalVersion ?? VersionString;
 }

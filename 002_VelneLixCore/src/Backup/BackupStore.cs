@@ -1,9 +1,9 @@
 using System.Globalization;
 using System.Text.Json;
 using Microsoft.Win32;
-using FileAtomic = VelneLix.Core.Util.AtomicFile;
 using VelneLix.Core.Settings;
 using VelneLix.Core.Sys;
+using VelneLix.Core.Util;
 
 namespace VelneLix.Core.Backup;
 
@@ -80,12 +80,12 @@ public sealed class BackupStore
             Log.Error(ex, "backup file unreadable; it was set aside");
             // Starting empty means originals in the set-aside file can no longer be restored from
             // this store.
-            FileAtomic.Quarantine(_file);
+            AtomicFile.Quarantine(_file);
             return new();
         }
     }
 
-    private void Save() => FileAtomic.WriteAllText(_file, JsonSerializer.Serialize(_entries.Values.ToList(), SettingsStore.Json));
+    private void Save() => AtomicFile.WriteAllText(_file, JsonSerializer.Serialize(_entries.Values.ToList(), SettingsStore.Json));
 
     private BackupEntry Entry(string tweakId)
     {
