@@ -249,8 +249,8 @@ public sealed partial class MainViewModel : ObservableObject
             return;
         }
         if (!RequireLicense()) return;
-        var (cut, plan, exe) = await Task.Run(() => Services.Boost.Activate(null));
-        ShowToast($"Boost on: {cut} background app{(cut == 1 ? "" : "s")} lowered{(plan ? ", performance plan active" : "")}.");
+        var (lowered, plan, _) = await Task.Run(() => Services.Boost.Activate(null));
+        ShowToast($"Boost on: {lowered} background app{(lowered == 1 ? "" : "s")} lowered{(plan ? ", performance plan active" : "")}.");
     }
 
     // ------------------------------------------------------------------ feedback + busy
