@@ -1,5 +1,5 @@
 /* Stands in for user32.dll (Windows): the foreground-window functions that the full-screen game
- * detection of Live (001_VelneLix/src/Live.cs) calls. Built by gcc to out/native/libuser32.so and
+ * detection of Live (VelneLix/src/Live.cs) calls. Built by gcc to out/native/libuser32.so and
  * found by Mono through LD_LIBRARY_PATH.
  *
  * The "foreground window" is described by the file $VELNELIX_STATE/foreground, one line:
